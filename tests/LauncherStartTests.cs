@@ -43,6 +43,12 @@ namespace Launcher.Tests
             Directory.Delete(dir, true);
         }
 
+        void SetUpFirmware(bool cc40Bit, byte styleByte)
+        {
+            Firmware.Poke(State, Firmware.Command16 + 1, (byte)(cc40Bit ? 0x08 : 0));
+            Firmware.Poke(State, Firmware.CcStyle, styleByte);
+        }
+
         /// <summary>A copy of sleep under the process name given.</summary>
         void StartProcess(string name)
         {
@@ -93,6 +99,37 @@ namespace Launcher.Tests
             StartProcess("FnKey");
             RunLauncher();
             Assert.Equal(new[] { Cc30wk }, Log("PowerBiosServerLog"));
+        }
+
+        [Fact]
+        public void OnACc40MachineWithFnKeyAndNoCc40RequestsTPStatusThenCc40()
+        {
+            SetUpFirmware(true, 2);
+            StartProcess("FnKey");
+            RunLauncher();
+            Assert.Equal(new[] { Cc30wk, TPStatus, CC40 }, Log("PowerBiosServerLog"));
+            Assert.Equal(2, Firmware.Peek(State, Firmware.AppSettingsPage1 + 0x2d));
+        }
+
+        [Theory]
+        [InlineData(true, 0, 1)] // CC40_Style_1
+        [InlineData(false, 2, 0)] // no BIT11: CC30 whatever the style byte
+        public void RecordsTheStyleInAppSettings(bool cc40Bit, byte styleByte, int recorded)
+        {
+            SetUpFirmware(cc40Bit, styleByte);
+            RunLauncher();
+            Assert.Equal(recorded, Firmware.Peek(State, Firmware.AppSettingsPage1 + 0x2d));
+        }
+
+        [Fact]
+        public void WithCc40RunningRequestsNoLaunch()
+        {
+            SetUpFirmware(true, 2);
+            StartProcess("FnKey");
+            StartProcess("CC40");
+            RunLauncher();
+            Assert.Equal(new[] { Cc30wk }, Log("PowerBiosServerLog"));
+            Assert.Contains("CC40 exist", Log("OutLog"));
         }
     }
 }
