@@ -16,10 +16,11 @@ namespace Launcher.Tests
     public class LauncherStartTests : IDisposable
     {
         static readonly string LauncherDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
-        static readonly string Cc30wk = "w_arg254^" + LauncherDir.Replace("Launcher", "FnKey") + "\\cc30wk.exe 0x0020";
-        static readonly string FnKey = "w_arg254^" + LauncherDir.Replace("Launcher", "FnKey") + "\\FnKey.exe";
+        static readonly string FnKeyDir = LauncherDir.Replace("Launcher", "FnKey");
+        static readonly string Cc30wk = "w_arg254^" + FnKeyDir + "\\cc30wk.exe 0x0020";
+        static readonly string FnKey = "w_arg254^" + FnKeyDir + "\\FnKey.exe";
         static readonly string TPStatus = "w_arg253^" + LauncherDir + "\\TPStatus.exe 0";
-        static readonly string CC40 = "w_arg254^" + LauncherDir.Replace("Launcher", "FnKey") + "\\CC40\\CC40.exe";
+        static readonly string CC40 = "w_arg254^" + FnKeyDir + "\\CC40\\CC40.exe";
 
         readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         readonly List<Process> running = new List<Process>();
