@@ -9,8 +9,8 @@ namespace Launcher
     class DebugLog
     {
         /// <summary>
-        /// A new EventLog is created on every call. WriteEntry can still throw if the source is
-        /// registered to another log.
+        /// A new EventLog is created and disposed on every call. WriteEntry can still throw if the
+        /// source is registered to another log.
         /// </summary>
         public static void WriteDbgLog2Outlog(string log)
         {
@@ -19,10 +19,12 @@ namespace Launcher
             {
                 return;
             }
-            var outlog = new EventLog();
-            outlog.Source = "PowerBIOSServer_Out";
-            outlog.Log = "OutLog";
-            outlog.WriteEntry(log);
+            using (var outlog = new EventLog())
+            {
+                outlog.Source = "PowerBIOSServer_Out";
+                outlog.Log = "OutLog";
+                outlog.WriteEntry(log);
+            }
         }
 
         public static void WriteDbgLog2Inlog(string log)
@@ -32,10 +34,12 @@ namespace Launcher
             {
                 return;
             }
-            var inlog = new EventLog();
-            inlog.Source = "PowerBiosServerSource";
-            inlog.Log = "PowerBiosServerLog";
-            inlog.WriteEntry(log);
+            using (var inlog = new EventLog())
+            {
+                inlog.Source = "PowerBiosServerSource";
+                inlog.Log = "PowerBiosServerLog";
+                inlog.WriteEntry(log);
+            }
         }
     }
 }
