@@ -264,7 +264,7 @@ namespace Launcher
             byte[] buffer = new byte[256];
             byte[] o_buffer = new byte[256];
 
-            byte[] retBuffer = new byte[(int)length];
+            byte[] retBuffer = new byte[length];
 
             buffer[0] = 0x01;
             buffer[1] = (byte)((index >> 8) & 0xff);
@@ -292,7 +292,7 @@ namespace Launcher
             uint ecdata = (uint)((bData[0] + (bData[1] << 8)) | Data);
 
 
-            uint val = (uint)(~Mask | Data);
+            uint val = ~Mask | Data;
             ecdata &= val;
             byte[] buffer = new byte[256];
             byte[] o_buffer = new byte[256];
@@ -406,7 +406,7 @@ namespace Launcher
         {
             byte[] APBAT_If_Data = new byte[3];
             APBAT_If_Data = Read_ECRAM(0x631, 3);
-            DebugLog.WriteDbgLog2Outlog("EC GetOff\n0x631 Data=0x" + Convert.ToString((Byte)APBAT_If_Data[0], 16) + "\n0x632 Data= 0x" + Convert.ToString((Byte)APBAT_If_Data[1], 16) + "\n0x633 Data=0x" + Convert.ToString((Byte)APBAT_If_Data[2], 16));
+            DebugLog.WriteDbgLog2Outlog("EC GetOff\n0x631 Data=0x" + Convert.ToString(APBAT_If_Data[0], 16) + "\n0x632 Data= 0x" + Convert.ToString(APBAT_If_Data[1], 16) + "\n0x633 Data=0x" + Convert.ToString(APBAT_If_Data[2], 16));
         }
     }
 }

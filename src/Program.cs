@@ -86,7 +86,7 @@ namespace Launcher
             DCHU.GetWMI(70);
 
 
-            if ((((int)DCHU.GetWMI(16)) >> 11 & 1) == 1) //BIT11判断CC40功能键
+            if ((DCHU.GetWMI(16) >> 11 & 1) == 1) //BIT11判断CC40功能键
             {
                 CC40_CCbit = true;
             }
