@@ -248,10 +248,8 @@ namespace Launcher
         public uint GetH2RAM(uint Index)
 
         {
-            uint OriDdata = 0;
             SetWMI(107, Index);
-            OriDdata = GetWMIPackage(115)[0];
-            return OriDdata;
+            return GetWMIPackage(115)[0];
 
         }
 
@@ -404,8 +402,7 @@ namespace Launcher
         /// </summary>
         public void GetECoff()
         {
-            byte[] APBAT_If_Data = new byte[3];
-            APBAT_If_Data = Read_ECRAM(0x631, 3);
+            byte[] APBAT_If_Data = Read_ECRAM(0x631, 3);
             DebugLog.WriteDbgLog2Outlog("EC GetOff\n0x631 Data=0x" + Convert.ToString(APBAT_If_Data[0], 16) + "\n0x632 Data= 0x" + Convert.ToString(APBAT_If_Data[1], 16) + "\n0x633 Data=0x" + Convert.ToString(APBAT_If_Data[2], 16));
         }
     }
