@@ -218,23 +218,23 @@ namespace Launcher
         public void SetH2RAM(uint Index, uint Data, uint Mask)
 
         {
-            uint OriDdata = 0;
+            uint OriData = 0;
             SetWMI(107, Index);
             // Only the first byte of the returned package is used, so the value is limited to
             // 0–255.
-            OriDdata = GetWMIPackage(115)[0];
+            OriData = GetWMIPackage(115)[0];
 
             uint Input = 0;
             if (Data == 0)
             {
-                Input = OriDdata & (~Mask);
+                Input = OriData & (~Mask);
             }
             else
             {
                 uint Del = 0;
                 //mask位反转
                 Mask = ~Mask;
-                Del = OriDdata & Mask;
+                Del = OriData & Mask;
                 Input = Data | Del;
             }
 
